@@ -203,7 +203,7 @@ public partial class App : System.Windows.Application
             var prefersRussian = _bootstrapResult.EffectiveLanguage == EffectiveUiLanguage.Ru ? "ru" : "en";
             // This relies on Ok having the lowest numeric value among the outcomes. Any outcome
             // above Ok counts as a fallback, so a read that fell back to defaults logs true.
-            var fallbacks = (uint)_bootstrapResult.ReadOutcome > (uint)UiLanguagePreferenceReadOutcome.Ok;
+            var fallbacks = (uint)_bootstrapResult.ReadOutcome > (uint)UiLanguageReadOutcome.Ok;
             _logger.LogUiCultureBootstrap(configuredRaw, prefersRussian, fallbacks);
             _logger.LogApplicationStarted();
             _notificationDiagnosticLogState = new NotificationDiagnosticLogState();
@@ -521,7 +521,7 @@ public partial class App : System.Windows.Application
                 _startupParseResult.RestartId!.Value);
             _languageRestartStartupPreparation = _languageRestartStartupCoordinator.Prepare();
             if (_languageRestartStartupPreparation.ValidationOutcome
-                    is LanguageRestartStartupOutcome.FatalSnapshotInvalid or LanguageRestartStartupOutcome.FatalSnapshotUnclearable)
+                    is LanguageRestartStartupOutcome.SnapshotInvalid or LanguageRestartStartupOutcome.SnapshotInvalidNoClear)
             {
                 ShowLocalizedMessage(
                     AppResources.Get("LanguageRestart.Error.SnapshotInvalid"),
@@ -586,7 +586,7 @@ public partial class App : System.Windows.Application
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }
-        else if (outcome is LanguageRestartStartupOutcome.FatalSnapshotUnclearable or LanguageRestartStartupOutcome.FatalSnapshotInvalid)
+        else if (outcome is LanguageRestartStartupOutcome.SnapshotInvalidNoClear or LanguageRestartStartupOutcome.SnapshotInvalid)
         {
             ShowLocalizedMessage(
                 AppResources.Get("LanguageRestart.Error.SnapshotInvalid"),
@@ -614,7 +614,7 @@ public partial class App : System.Windows.Application
         }
 
         var outcome = _restoreSettingsStore.TryDeleteLanguageRestartSnapshotBestEffort(restartId);
-        if (_logger is not null && outcome is LanguageRestartSnapshotDeleteOutcome.Deleted)
+        if (_logger is not null && outcome is LanguageRestartSnapshotDeleteOutcome.Succeeded)
         {
             _logger.LogLanguageRestartSnapshotCleared("restart_failed");
         }
@@ -878,7 +878,7 @@ public partial class App : System.Windows.Application
             // writes are then blocked, so switching to Off during shutdown is not saved as the
             // session to restore.
             _persistenceCoordinator?.BeginShutdownCleanup();
-            if (_controller is not null && _controller.Current.Mode != AntiSleepMode.Off)
+            if (_controller is not null && _controller.Current.Mode != RuntimeMode.Passive)
             {
                 try
                 {

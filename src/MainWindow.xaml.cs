@@ -848,7 +848,8 @@ public partial class MainWindow : Window
         var autostartMessage = AutostartSettingsUi.GetInlineMessage(autostartSnapshot);
         var restoreMessage = RestoreSettingsUi.GetInlineMessage(
             autostartSnapshot,
-            restoreFileResult)
+            restoreFileResult,
+            lastWriteFailed: false)
             ?? autostartMessage;
         SetInlineMessage(InlineMessageTextBlock, restoreMessage);
     }
@@ -920,7 +921,7 @@ public partial class MainWindow : Window
             // Keep the pending edit; do not revert from store refresh.
             ScheduledAutoEnableCheckBox.IsChecked = _draft.ScheduledAutoEnable;
             ScheduledAutoEnableCheckBox.IsEnabled =
-                pref.ReadOutcome == PreferenceReadOutcome.Present
+                pref.ReadOutcome == PreferenceReadOutcome.Ok
                 && pref.MutationState != PreferenceMutationState.PendingWrite
                 && sched.State != ScheduledPcActionState.Triggering;
         }

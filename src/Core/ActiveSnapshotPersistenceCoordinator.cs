@@ -2,6 +2,7 @@ using AlwaysAwake.App.Domain;
 using AlwaysAwake.App.Infrastructure.Logging;
 using AlwaysAwake.App.Infrastructure.Settings;
 using AlwaysAwake.App.Infrastructure.Startup;
+using ExecutionContext = AlwaysAwake.App.Infrastructure.Startup.ExecutionContext;
 
 namespace AlwaysAwake.App.Core;
 
@@ -86,7 +87,7 @@ public sealed class ActiveSnapshotPersistenceCoordinator
     public bool CanPersist()
     {
         var autostart = _autostartManager.ReadSnapshot();
-        if (autostart.ExecutionContext != AutostartExecutionContext.NormalDesktopUser)
+        if (autostart.ExecutionContext != ExecutionContext.InstalledCurrentExecutable)
         {
             return false;
         }
@@ -97,7 +98,7 @@ public sealed class ActiveSnapshotPersistenceCoordinator
         }
 
         var restore = _settingsStore.ReadRestoreAfterWindowsStart();
-        return restore.Outcome == RestorePreferenceReadOutcome.Valid && restore.Enabled;
+        return restore.Outcome == RestorePreferenceReadOutcome.Ok && restore.Enabled;
     }
 
     public void TrySaveSnapshot(RuntimeState state)

@@ -670,7 +670,7 @@ public sealed partial class AppController : IDisposable
             _current = RuntimeState.PassiveErrorStopped(
                 preferredKeepDisplayOn,
                 new RuntimeErrorInfo(result.Win32ErrorCode, result.FailedOperation ?? "Unknown"),
-                stateIsKnown: false);
+                isNativeStateKnown: false);
             return _current;
         }
 
@@ -681,7 +681,7 @@ public sealed partial class AppController : IDisposable
             _current = RuntimeState.PassiveErrorStopped(
                 preferredKeepDisplayOn,
                 new RuntimeErrorInfo(result.Win32ErrorCode, result.FailedOperation ?? "Unknown"),
-                stateIsKnown: true);
+                isNativeStateKnown: true);
             return _current;
         }
 
@@ -726,7 +726,7 @@ public sealed partial class AppController : IDisposable
     {
         return selection is TimerSelectionKind.Preset30Minutes
             or TimerSelectionKind.Preset1Hour
-            or TimerSelectionKind.Preset2Hours
+            or TimerSelectionKind.CustomDuration
             or TimerSelectionKind.UntilLocalDateTime;
     }
 

@@ -1563,7 +1563,7 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
             }
 
             // On success the row returns to None only if the same Triggering row is still current.
-            if (requestResult.Request == RequestOutcome.Ok)
+            if (requestResult.Request == RequestOutcome.Accepted)
             {
                 if (!MatchesTriggeringSourceLocked(source))
                 {
@@ -2359,8 +2359,8 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
     {
         var readResult = _preferenceService.Read();
         var preferenceState = _preferenceWritePending
-            ? PreferenceMutationState.WritePending
-            : PreferenceMutationState.None;
+            ? PreferenceMutationState.PendingWrite
+            : PreferenceMutationState.Idle;
 
         return readResult.Outcome switch
         {
@@ -2403,7 +2403,7 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
         });
 
         // The snapshot is persisted only for a running active session; any other state clears it.
-        if (antiSleep.Mode != RuntimeMode.Passive && antiSleep.Health == HealthState.Running)
+        if (antiSleep.Mode != RuntimeMode.Passive && antiSleep.Health == HealthState.Ok)
         {
             _effectQueue.Enqueue(new ApplicationEffect
             {

@@ -37,7 +37,7 @@ public sealed class LanguageRestartService(
 			return LanguageRestartAttemptOutcome.ActionDue;
 		}
 
-		if (reservation != LanguageRestartReservationOutcome.Accepted)
+		if (reservation != LanguageRestartReservationOutcome.Reserved)
 		{
 			ResetGuard();
 			return LanguageRestartAttemptOutcome.SnapshotWriteFailed;

@@ -99,8 +99,8 @@ public sealed class LanguageRestartStartupCoordinator(
 			return HandleDeadlineExpiredPassive(snapshot);
 		}
 
-		// An Invalid mode means anti-sleep was off when the snapshot was taken.
-		if (snapshot.Mode == AntiSleepMode.Invalid)
+		// A Passive mode means anti-sleep was off when the snapshot was taken.
+		if (snapshot.Mode == RuntimeMode.Passive)
 		{
 			controller.SetPreferredKeepDisplayOn(snapshot.KeepDisplay);
 			this.RestoreScheduledIfPresent(snapshot);
@@ -163,7 +163,7 @@ public sealed class LanguageRestartStartupCoordinator(
 		if (sched.TriggerType == ScheduledPcActionTriggerType.AfterAntiSleepTimer)
 		{
 			var current = controller.Current;
-			if (current.Mode == AntiSleepMode.Invalid ||
+			if (current.Mode == RuntimeMode.Passive ||
 			    current.TimerDeadlineUtc != sched.DeadlineUtc)
 			{
 				return;

@@ -2,6 +2,7 @@ using AlwaysAwake.App.Domain;
 using AlwaysAwake.App.Infrastructure.Logging;
 using AlwaysAwake.App.Infrastructure.Settings;
 using AlwaysAwake.App.Infrastructure.Startup;
+using ExecutionContext = AlwaysAwake.App.Infrastructure.Startup.ExecutionContext;
 
 namespace AlwaysAwake.App.Core;
 
@@ -34,7 +35,7 @@ public static class RestoreStartupGate
             return "not_windows_autostart";
         }
 
-        if (autostartSnapshot.ExecutionContext != AutostartExecutionContext.Installed)
+        if (autostartSnapshot.ExecutionContext != ExecutionContext.InstalledCurrentExecutable)
         {
             return "not_installed";
         }

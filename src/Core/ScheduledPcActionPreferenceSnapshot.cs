@@ -8,4 +8,4 @@ public sealed record ScheduledPcActionPreferenceSnapshot(
     bool? ConfirmedValue,
     PreferenceReadOutcome ReadOutcome,
     PreferenceMutationState MutationState,
-    string? LastMutationErrorKey);
+    string? LastMutationErrorKey = null);

@@ -8,5 +8,5 @@ public sealed record SystemActionRequestResult(
     PrivilegeEnableOutcome PrivilegeEnable,
     RequestOutcome Request,
     PrivilegeRestoreOutcome PrivilegeRestore,
-    int Win32ErrorCode,
-    string? FailedOperation);
+    int Win32ErrorCode = 0,
+    string? FailedOperation = null);

@@ -101,7 +101,7 @@ public sealed class ConfirmDialogPresenter
 
     private static Window? ResolveOwner()
     {
-        var owner = Application.Current?.MainWindow;
+        var owner = System.Windows.Application.Current?.MainWindow;
         // An owner that is not yet loaded is skipped, and the dialog opens unowned.
         return owner is { IsLoaded: true } ? owner : null;
     }

@@ -329,7 +329,7 @@ namespace AlwaysAwake.App.Presentation
             var openEpoch = _openEpoch.Value;
 
             // Idle is checked before identity because an idle snapshot may carry no matching id.
-            if (scheduled.State == ScheduledPcActionState.Idle)
+            if (scheduled.State == ScheduledPcActionState.None)
             {
                 ProgrammaticClose(WarningWindowCloseReason.Cancelled);
                 _dismissedEpoch = null;

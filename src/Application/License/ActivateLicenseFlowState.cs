@@ -116,7 +116,7 @@ public static class ActivateLicenseFlowState
             return RequiresTransferAction.None;
         }
 
-        if (IsTransferReady(result) && entryPath == ActivationEntryPath.Default)
+        if (IsTransferReady(result) && entryPath == ActivationEntryPath.Email)
         {
             return RequiresTransferAction.LoadTransferDevices;
         }

@@ -1,17 +1,5 @@
 namespace AlwaysAwake.App.Application.License;
 
-internal enum LicenseCheckOrigin
-{
-    Internal,
-    ColdStartup,
-    ForegroundReactivation,
-    UserManualRefresh,
-    BuyRefresh,
-    WalkInRecheck,
-    WalkInResume,
-    LocalLicenseMutation,
-}
-
 /// <summary>
 /// InputEpoch is compared with the coordinator's current epoch to tell whether a result is stale.
 /// </summary>

@@ -79,11 +79,11 @@ public static class LicenseStatusDisplayResolver
                 pendingStatus);
 
         // A trial is shown only when both the expiry and a last check are known and the state is
-        // NoLicense or TrialExtensionRefunded; a missing timestamp falls through to the transfer
+        // TrialActive or TrialExpired; a missing timestamp falls through to the transfer
         // check.
         var trialVigente = state.TrialExpiresAtUtc.HasValue && state.LastCheckedAtUtc.HasValue &&
-                           state.State is LicenseState.NoLicense
-                               or LicenseState.TrialExtensionRefunded;
+                           state.State is LicenseState.TrialActive
+                               or LicenseState.TrialExpired;
         if (trialVigente)
             return new LicenseStatusDisplayResolution(
                 LicenseStatusDisplayKind.TrialDetailed,

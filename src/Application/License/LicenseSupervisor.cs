@@ -244,7 +244,7 @@ public sealed class LicenseSupervisor : IDisposable
             // change the state.
             if (!CanApplyResponse(context, installationId, capturedToken, fingerprint)) return ex;
             if (ex.Kind == LicenseCheckFailureKind.Transient) ApplyTransientFailure(context, storeState, installationId, fingerprint);
-            else ApplyPersistentFailure(ex.Kind == LicenseCheckFailureKind.Definitive ? LicenseState.Error : LicenseState.LicenseContractError, ex.StatusCode.HasValue ? $"HTTP_{(int)ex.StatusCode.Value}" : "CONTRACT_ERROR");
+            else ApplyPersistentFailure(ex.Kind == LicenseCheckFailureKind.Definitive ? LicenseState.ErrorStopped : LicenseState.LicenseContractError, ex.StatusCode.HasValue ? $"HTTP_{(int)ex.StatusCode.Value}" : "CONTRACT_ERROR");
             _logger.LogError($"license_check_failed kind={ex.Kind}", ex);
             return ex;
         }
@@ -399,7 +399,7 @@ public sealed class LicenseSupervisor : IDisposable
         }
         // With no usable lease, a user who once held a paid entitlement sees the lease as expired
         // rather than a generic error.
-        UpdateState(BuildState(storeState.FormerPaidEntitlement ? LicenseState.PaidLeaseExpired : LicenseState.Error, storeState, reasonCode: "TRANSIENT_WITHOUT_VALID_PAID_LEASE"));
+        UpdateState(BuildState(storeState.FormerPaidEntitlement ? LicenseState.PaidLeaseExpired : LicenseState.ErrorStopped, storeState, reasonCode: "TRANSIENT_WITHOUT_VALID_PAID_LEASE"));
     }
 
     private void ScheduleDeferredCheck(TimeSpan delay, LicenseCheckOrigin origin, string phaseName, bool isRetry)

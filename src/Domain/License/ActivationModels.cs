@@ -9,7 +9,7 @@ public sealed record ActivationResult(
 	ActivationOutcome Outcome,
 	string? ReasonCode,
 	LicenseRuntimeState State,
-	ActivationTransferInfo Transfer,
+	ActivationTransferInfo? Transfer = null,
 	Guid? TransferChallengeId = null);
 
 /// <summary>

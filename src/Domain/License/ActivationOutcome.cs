@@ -8,5 +8,6 @@ public enum ActivationOutcome
     Success,
     SeatLimitReached,
     RequiresTransfer,
-    Error
+    Error,
+    BusinessError
 }

@@ -7,4 +7,4 @@ namespace AlwaysAwake.App.Domain.License;
 /// </summary>
 public sealed record LegalAcceptanceResult(
     [property: JsonPropertyName("legalAcceptanceId")] string? LegalAcceptanceId,
-    [property: JsonPropertyName("errorCode")] string? ErrorCode);
+    [property: JsonPropertyName("errorCode")] string? ErrorCode = null);

@@ -47,6 +47,6 @@ public sealed record LicenseRuntimeState(
         State is
             LicenseState.TrialActive
             or LicenseState.PaidActive
-            or LicenseState.RecoveryGrace
-            or LicenseState.OfflineGrace;
+            or LicenseState.StartupGraceWithValidLease
+            or LicenseState.ServerTemporarilyUnavailableWithValidLease;
 }

@@ -8,6 +8,10 @@ namespace AlwaysAwake.App.Infrastructure.Localization;
 /// </summary>
 public static class UiLanguageResolver
 {
+    public const string CanonicalSystem = "system";
+    public const string CanonicalEn = "en";
+    public const string CanonicalRu = "ru";
+
     /// <summary>
     /// En/Ru are taken as configured; <see cref="UiLanguagePreference.System"/> depends on the UI culture.
     /// </summary>

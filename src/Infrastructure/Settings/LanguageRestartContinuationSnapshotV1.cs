@@ -40,17 +40,6 @@ public sealed record LanguageRestartSnapshotV1(
     LanguageRestartScheduledActionV1? ScheduledPcAction = null);
 
 /// <summary>
-/// Missing is the first member and so the default value of an unset outcome.
-/// </summary>
-public enum LanguageRestartSnapshotReadOutcome
-{
-    Missing,
-    Valid,
-    Invalid,
-    UnavailableIo,
-}
-
-/// <summary>
 /// NestedParseOutcome defaults to RootInvalid, so any result built without setting it reports
 /// RootInvalid, even when Outcome is Missing or Valid.
 /// </summary>

@@ -303,7 +303,7 @@ public sealed class WindowsRestoreSettingsStore
                 _deleteValue(SettingsSubkey, LanguageRestartSnapshotV1ValueName);
                 var verify = ReadLanguageRestartSnapshotRaw();
                 return verify.Outcome == LanguageRestartSnapshotReadOutcome.Missing
-                    ? LanguageRestartSnapshotDeleteOutcome.Deleted
+                    ? LanguageRestartSnapshotDeleteOutcome.Succeeded
                     : LanguageRestartSnapshotDeleteOutcome.Failed;
             }
 
@@ -316,7 +316,7 @@ public sealed class WindowsRestoreSettingsStore
                 _deleteValue(SettingsSubkey, LanguageRestartSnapshotV1ValueName);
                 var verify = ReadLanguageRestartSnapshotRaw();
                 return verify.Outcome == LanguageRestartSnapshotReadOutcome.Missing
-                    ? LanguageRestartSnapshotDeleteOutcome.Deleted
+                    ? LanguageRestartSnapshotDeleteOutcome.Succeeded
                     : LanguageRestartSnapshotDeleteOutcome.Failed;
             }
 

@@ -25,3 +25,8 @@ public enum StartupParseKind
     DevResetLocalLicenseState = 5,
     InstallerRequestExit = 6,
 }
+
+/// <summary>
+/// RestartId is set only for LanguageChangeRestart.
+/// </summary>
+public sealed record StartupParseResult(StartupParseKind Kind, Guid? RestartId = null);

@@ -506,7 +506,7 @@ public partial class PurchaseWindow : Window
     }
 
     /// <summary>
-    /// This asks the server to send a one-time code. Any outcome other than ChallengeCreated shows
+    /// This asks the server to send a one-time code. Any outcome other than Started shows
     /// a dead-end state that offers a new payment instead of code entry. The resend button uses
     /// this path as well.
     /// </summary>
@@ -518,7 +518,7 @@ public partial class PurchaseWindow : Window
         {
             var result = await _coordinator.StartOwnershipAsync(cts.Token);
             SetLoading(false);
-            if (result.Outcome != PurchaseOwnershipOutcome.ChallengeCreated)
+            if (result.Outcome != PurchaseOwnershipOutcome.Started)
             {
                 ShowState(AppResources.Get("Purchase.Owner.Title"),
                     AppResources.Get("Purchase.Error.OwnerAuthRequired"),

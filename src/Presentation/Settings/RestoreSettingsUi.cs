@@ -1,6 +1,7 @@
 using AlwaysAwake.App.Infrastructure.Localization;
 using AlwaysAwake.App.Infrastructure.Settings;
 using AlwaysAwake.App.Infrastructure.Startup;
+using ExecutionContext = AlwaysAwake.App.Infrastructure.Startup.ExecutionContext;
 
 namespace AlwaysAwake.App.Presentation.Settings;
 

@@ -219,7 +219,7 @@ public sealed class SettingsWindowCommitCoordinator
         var read = _restoreSettingsStore.ReadUiLanguage();
         // The comparison goes through IsSameCanonicalRaw rather than equality, so a stored value
         // written in a different but equivalent form still counts as a match.
-        if (read.Outcome != UiLanguageReadOutcome.Configured || !LanguageSettingsUi.IsSameCanonicalRaw(language, read))
+        if (read.Outcome != UiLanguageReadOutcome.Ok || !LanguageSettingsUi.IsSameCanonicalRaw(language, read))
         {
             _logger.LogSettingsCommitRollbackFailed("language", "read_back_mismatch");
             return false;
@@ -263,7 +263,7 @@ public sealed class SettingsWindowCommitCoordinator
         }
 
         var read = readBack();
-        if (read.Outcome != RestorePreferenceReadOutcome.Confirmed || read.Enabled != expected)
+        if (read.Outcome != RestorePreferenceReadOutcome.Ok || read.Enabled != expected)
         {
             _logger.LogSettingsCommitRollbackFailed(name, "read_back_mismatch");
             return false;

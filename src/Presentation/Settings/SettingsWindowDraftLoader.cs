@@ -34,20 +34,20 @@ public sealed class SettingsWindowDraftLoader
             : null;
 
         var restoreRead = _restoreSettingsStore.ReadRestoreAfterWindowsStart();
-        var restore = restoreRead.Outcome == RestorePreferenceReadOutcome.Confirmed && restoreRead.Enabled;
+        var restore = restoreRead.Outcome == RestorePreferenceReadOutcome.Ok && restoreRead.Enabled;
 
         var notifyRead = _restoreSettingsStore.ReadNotifyOnTimerExpired();
-        var notify = notifyRead.Outcome == RestorePreferenceReadOutcome.Confirmed && notifyRead.Enabled;
+        var notify = notifyRead.Outcome == RestorePreferenceReadOutcome.Ok && notifyRead.Enabled;
 
         var showWarnRead = _restoreSettingsStore.ReadShowScheduledPcActionWarning();
-        var showWarn = showWarnRead.Outcome == RestorePreferenceReadOutcome.Confirmed && showWarnRead.Enabled;
+        var showWarn = showWarnRead.Outcome == RestorePreferenceReadOutcome.Ok && showWarnRead.Enabled;
 
         var scheduledAutoEnable = ResolveScheduledAutoEnable();
 
         var languageResult = _restoreSettingsStore.ReadUiLanguage();
         // When the stored language cannot be read, the last trusted language of this session is
         // used instead of a fixed default.
-        var language = languageResult.Outcome == UiLanguageReadOutcome.Configured
+        var language = languageResult.Outcome == UiLanguageReadOutcome.Ok
             ? languageResult.Configured
             : LanguageSessionState.LastTrustedConfiguredLanguage;
 

@@ -6,6 +6,7 @@ using AlwaysAwake.App.Infrastructure.Localization;
 using AlwaysAwake.App.Infrastructure.Logging;
 using AlwaysAwake.App.Infrastructure.Settings;
 using AlwaysAwake.App.Presentation.Settings;
+using System.Windows.Forms;
 
 namespace AlwaysAwake.App.Presentation.Tray;
 
@@ -377,7 +378,7 @@ public sealed partial class TrayPresenter : IDisposable
             _suppressCheckbox = true;
             // While off, the checkbox mirrors the stored preference. While on, it shows the mode
             // actually in effect.
-            _keepDisplayItem.Checked = snapshot.Mode == RuntimeMode.Off
+            _keepDisplayItem.Checked = snapshot.Mode == RuntimeMode.Passive
                 ? snapshot.PreferredKeepDisplayOn
                 : snapshot.Mode == RuntimeMode.PreventSleepAndKeepDisplayOn;
             _suppressCheckbox = false;
@@ -393,7 +394,7 @@ public sealed partial class TrayPresenter : IDisposable
 
         // A return to Healthy clears the remembered error so the same failure reported again later
         // shows a new balloon.
-        if (snapshot.Health == HealthState.Healthy)
+        if (snapshot.Health == HealthState.Ok)
         {
             _lastNotifiedErrorKey = null;
         }
@@ -442,7 +443,7 @@ public sealed partial class TrayPresenter : IDisposable
 
         var pref = _settingsStore.ReadNotifyOnTimerExpired();
         _notificationDiagnosticLogState.ObserveRead(_logger, "timer_expired", pref);
-        if (pref.Outcome != WindowsRestoreSettingsStoreReadOutcome.Success || !pref.Enabled)
+        if (pref.Outcome != RestorePreferenceReadOutcome.Ok || !pref.Enabled)
         {
             return;
         }
@@ -836,7 +837,7 @@ public sealed partial class TrayPresenter : IDisposable
         var snapshot = _controller.Current;
         // An error-stopped state is treated like off, so the toggle item re-enables instead of
         // disabling.
-        if (snapshot.Mode == RuntimeMode.Off || snapshot.Health == HealthState.ErrorStopped)
+        if (snapshot.Mode == RuntimeMode.Passive || snapshot.Health == HealthState.ErrorStopped)
         {
             _controller.EnableAntiSleep();
         }
@@ -1013,7 +1014,7 @@ public sealed partial class TrayPresenter : IDisposable
         _customDurationItem.Checked = false;
         _untilLocalTimeItem.Checked = false;
 
-        if (snapshot.Mode == RuntimeMode.Off)
+        if (snapshot.Mode == RuntimeMode.Passive)
         {
             return;
         }
@@ -1236,14 +1237,14 @@ public sealed partial class TrayPresenter : IDisposable
             // Auto-enable can be toggled only after the preference was read successfully, while no
             // write is pending and while no action is triggering. This prevents stacking changes
             // on an unconfirmed value.
-            var autoEnableEnabled = preference.ReadOutcome == PreferenceReadOutcome.Success
+            var autoEnableEnabled = preference.ReadOutcome == PreferenceReadOutcome.Ok
                 && preference.MutationState != PreferenceMutationState.PendingWrite
                 && !isTriggering;
             _scheduledAutoEnableItem.Enabled = autoEnableEnabled;
             _suppressScheduledAutoEnableCheckbox = true;
             // The checkmark shows only the confirmed stored value, never a pending one. A failed
             // read shows unchecked.
-            _scheduledAutoEnableItem.Checked = preference.ReadOutcome == PreferenceReadOutcome.Success
+            _scheduledAutoEnableItem.Checked = preference.ReadOutcome == PreferenceReadOutcome.Ok
                 && preference.ConfirmedValue == true;
             _suppressScheduledAutoEnableCheckbox = false;
         }
@@ -1327,17 +1328,17 @@ public sealed partial class TrayPresenter : IDisposable
         // enabled along with the schedule. The default comes from the last confirmed auto-enable
         // preference, and a missing snapshot or failed read counts as false. Cancelling the dialog
         // arms nothing.
-        if (_controller.Current.Mode == RuntimeMode.Off)
+        if (_controller.Current.Mode == RuntimeMode.Passive)
         {
             var pref = _lastUiSnapshot?.Preference;
             var autoEnableConfirmed = pref is not null
-                && pref.ReadOutcome == PreferenceReadOutcome.Success
+                && pref.ReadOutcome == PreferenceReadOutcome.Ok
                 && pref.ConfirmedValue == true;
             if (!ScheduledPcActionArmDialogPresenter.TryShow(
                     new ScheduledPcActionArmDialogRequest(
                         actionType,
                         requestedDuration,
-                        TimerDeadlineUtc: null,
+                        AbsoluteDeadlineUtc: null,
                         autoEnableConfirmed),
                     out var autoEnableAntiSleep))
             {
@@ -1362,17 +1363,17 @@ public sealed partial class TrayPresenter : IDisposable
 
         // Same flow as the duration variant, but the request carries an absolute UTC deadline
         // instead of a duration.
-        if (_controller.Current.Mode == RuntimeMode.Off)
+        if (_controller.Current.Mode == RuntimeMode.Passive)
         {
             var pref = _lastUiSnapshot?.Preference;
             var autoEnableConfirmed = pref is not null
-                && pref.ReadOutcome == PreferenceReadOutcome.Success
+                && pref.ReadOutcome == PreferenceReadOutcome.Ok
                 && pref.ConfirmedValue == true;
             if (!ScheduledPcActionArmDialogPresenter.TryShow(
                     new ScheduledPcActionArmDialogRequest(
                         actionType,
                         RequestedDuration: null,
-                        TimerDeadlineUtc: deadline,
+                        AbsoluteDeadlineUtc: deadline,
                         autoEnableConfirmed),
                     out var autoEnableAntiSleep))
             {

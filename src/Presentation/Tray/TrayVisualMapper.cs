@@ -47,7 +47,7 @@ public static class TrayVisualMapper
     {
         LicenseState.Checking => LicensingTraySeverity.Neutral,
         LicenseState.TrialActive or LicenseState.PaidActive => LicensingTraySeverity.Normal,
-        LicenseState.StartupGrace or LicenseState.OfflineGraceRemoteLost => LicensingTraySeverity.Yellow,
+        LicenseState.ServerTemporarilyUnavailableWithValidLease => LicensingTraySeverity.Yellow,
         LicenseState.StartupGraceWithValidLease => LicensingTraySeverity.Normal,
         _ => LicensingTraySeverity.Red,
     };
@@ -72,8 +72,8 @@ public static class TrayVisualMapper
         var timerActive = IsTimerActive(timerDeadlineUtc, now);
         return mode switch
         {
-            RuntimeMode.PreventSleep => timerActive ? TrayIconKind.ActiveTimerSuspend : TrayIconKind.ActiveSuspend,
-            RuntimeMode.PreventSleepAndKeepDisplayOn => timerActive ? TrayIconKind.ActiveTimerSuspendAndDisplayOn : TrayIconKind.ActiveSuspendAndDisplayOn,
+            RuntimeMode.PreventSleep => timerActive ? TrayIconKind.ActiveClock : TrayIconKind.Active,
+            RuntimeMode.PreventSleepAndKeepDisplayOn => timerActive ? TrayIconKind.ActiveDisplayClock : TrayIconKind.ActiveDisplay,
             _ => TrayIconKind.Passive,
         };
     }

@@ -50,7 +50,7 @@ public partial class UntilLocalTimeDialog : Window
         DatePickerControl.DisplayDateEnd = maxAllowedDate.ToDateTime(TimeOnly.MinValue);
 
         var initial = LocalTimerDialogDefaults.GetInitialLocalDateTime(nowUtc, _timeZone);
-        DatePickerControl.SelectedDate = initial.LocalDate.ToDateTime(TimeOnly.MinValue);
+        DatePickerControl.SelectedDate = initial.Date.ToDateTime(TimeOnly.MinValue);
         HoursBox.Text = initial.Hour.ToString($"D{HoursPadWidth}");
         MinutesBox.Text = initial.Minute.ToString($"D{MinutesPadWidth}");
 

@@ -1,0 +1,3 @@
+namespace AlwaysAwake.App.Infrastructure.Settings;
+
+public sealed record RestorePreferenceWriteResult(RestorePreferenceWriteOutcome Outcome);
