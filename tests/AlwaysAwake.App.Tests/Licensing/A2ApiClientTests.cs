@@ -1,0 +1,158 @@
+using System.Net;
+using System.Net.Sockets;
+using AlwaysAwake.App.Application.License;
+using AlwaysAwake.App.Domain.License;
+using AlwaysAwake.App.Infrastructure.Network;
+using AlwaysAwake.App.Infrastructure.Security;
+using AlwaysAwake.App.Infrastructure.Storage;
+using AlwaysAwake.App.Tests.Support;
+using Xunit;
+
+namespace AlwaysAwake.App.Tests.Licensing;
+
+public sealed class A2ApiClientTests : IAsyncLifetime
+{
+    private const string DeviceToken = "device-token-1";
+    private static readonly string FingerprintHash = new('a', 64);
+    private readonly Guid _installationId = Guid.NewGuid();
+    private StandInServer _server = null!;
+    private A2ApiClient _client = null!;
+
+    public async Task InitializeAsync()
+    {
+        _server = await StandInServer.StartAsync();
+        _client = new A2ApiClient(_server.BaseAddress);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _client.Dispose();
+        await _server.DisposeAsync();
+    }
+
+    private Task<RegisterInstallationResponse> RegisterAsync() =>
+        _client.RegisterInstallationAsync(new RegisterInstallationRequest(_installationId, 2, FingerprintHash, DeviceToken, "PC"), default);
+
+    [Fact]
+    public async Task RegisteredInstallation_IsRefusedAsTrialExpiredWithoutLease()
+    {
+        var registered = await RegisterAsync();
+
+        var licence = await _client.CheckLicenseAsync(new LicenseCheckRequest(_installationId, 2, FingerprintHash, DeviceToken), default);
+
+        Assert.False(string.IsNullOrEmpty(registered.SupportId));
+        Assert.Equal(registered.SupportId, licence.SupportId);
+        Assert.Equal("TRIAL_EXPIRED", licence.LicenseState);
+        Assert.Null(licence.SignedLease);
+        Assert.Equal(_server.Time.GetUtcNow(), licence.TrialExpiresAt);
+    }
+
+    [Fact]
+    public async Task CheckOfUnknownInstallation_IsDefinitiveWithItsStatus()
+    {
+        var ex = await Assert.ThrowsAsync<LicenseCheckException>(() =>
+            _client.CheckLicenseAsync(new LicenseCheckRequest(_installationId, 2, FingerprintHash, DeviceToken), default));
+
+        Assert.Equal(LicenseCheckFailureKind.Definitive, ex.Kind);
+        Assert.Equal(HttpStatusCode.NotFound, ex.StatusCode);
+    }
+
+    [Fact]
+    public async Task CheckAgainstUnreachableServer_IsTransient()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var offline = new A2ApiClient(new Uri($"http://127.0.0.1:{port}/"));
+
+        var ex = await Assert.ThrowsAsync<LicenseCheckException>(() =>
+            offline.CheckLicenseAsync(new LicenseCheckRequest(_installationId, 2, FingerprintHash, DeviceToken), default));
+
+        Assert.Equal(LicenseCheckFailureKind.Transient, ex.Kind);
+    }
+
+    [Fact]
+    public async Task PurchaseSession_StaysUnpaidUntilItExpires()
+    {
+        await RegisterAsync();
+        var acceptance = await _client.CreateLegalAcceptanceAsync(
+            new CreateLegalAcceptanceRequest(_installationId, "a@example.invalid", "PC_1", ["PERSONAL_DATA_CONSENT"], "en", "2026-12-01T09:00:00Z", "1.0.0"), default);
+        var request = new CreatePurchaseSessionRequest(_installationId, "PC_1", "a@example.invalid", "bank_card", "en", acceptance.LegalAcceptanceId);
+
+        var session = await _client.CreatePurchaseSessionAsync(request, "key-1", DeviceToken, default);
+        var again = await _client.CreatePurchaseSessionAsync(request, "key-1", DeviceToken, default);
+        var pending = await _client.GetPurchaseSessionStatusAsync(session.PurchaseSessionId, DeviceToken, default);
+        _server.Time.Advance(session.ExpiresAt - _server.Time.GetUtcNow());
+        var expired = await _client.GetPurchaseSessionStatusAsync(session.PurchaseSessionId, DeviceToken, default);
+
+        Assert.Equal(session.PurchaseSessionId, again.PurchaseSessionId);
+        Assert.StartsWith(_server.BaseAddress.ToString(), session.ConfirmationUrl);
+        Assert.Equal(PurchaseServerStatusKind.Pending, PurchaseServerStatusMapping.Map(pending.Status).Kind);
+        Assert.Equal(PurchaseSessionStatus.Expired, PurchaseServerStatusMapping.Map(expired.Status).TerminalStatus);
+    }
+
+    [Fact]
+    public async Task PurchaseWithForeignDeviceToken_FailsAsAuthentication()
+    {
+        await RegisterAsync();
+        var request = new CreatePurchaseSessionRequest(_installationId, "PC_1", "a@example.invalid", "sbp", "en", "none");
+
+        var ex = await Assert.ThrowsAsync<PurchaseSessionException>(() =>
+            _client.CreatePurchaseSessionAsync(request, "key-2", "someone-else", default));
+
+        Assert.Equal(PurchaseFailureCategory.Authentication, ex.Category);
+        Assert.Equal("DEVICE_AUTHENTICATION", PurchaseCreateErrorMapper.Map(ex));
+    }
+
+    [Fact]
+    public async Task OwnerCode_WrongCodeIsRefusedForTheSameChallenge()
+    {
+        await RegisterAsync();
+        var started = await _client.StartPurchaseOwnershipAsync(new PurchaseOwnerStartRequest(_installationId, DeviceToken, "a@example.invalid", "en"), default);
+
+        var verified = await _client.VerifyPurchaseOwnershipAsync(new PurchaseOwnerVerifyRequest(_installationId, DeviceToken, started.ChallengeId, "not-the-code"), default);
+
+        Assert.False(verified.Success);
+        Assert.Equal(started.ChallengeId, verified.ChallengeId);
+        Assert.Equal("OTP_INVALID", verified.ReasonCode);
+    }
+
+    [Fact]
+    public async Task ActivationByKey_IsRefusedAndShownAsInvalidKey()
+    {
+        await RegisterAsync();
+        var supervisor = new LicenseSupervisor(
+            new InstallationIdProvider(new DpapiProtectedStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "store.dat"))),
+            new DpapiProtectedStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "store.dat")),
+            new FingerprintProvider(new MachineIdentityReader(() => "machine")),
+            _client,
+            new LeaseVerifier(NullLogger.Instance, ServerConfig.Ed25519PublicKeyBase64),
+            NullLogger.Instance);
+
+        var response = await _client.ActivateExistingAsync(new ActivateExistingRequest(_installationId, DeviceToken, ActivationMethod.LICENSE_KEY, LicenseKey: "AAAA-BBBB"), default);
+        var result = supervisor.ApplyActivationResponse(response);
+
+        Assert.Equal(ActivationOutcome.Error, result.Outcome);
+        Assert.Equal(ActivateLicensePanel.BusinessError, ActivateLicenseFlowState.ResolvePanel(result));
+        Assert.Equal("Activation.Error.InvalidLicenseKey", ActivationReasonCodeMapper.MapToResourceKey(result.ReasonCode!));
+    }
+
+    [Fact]
+    public async Task EmailActivationAndTransfer_AreRefused()
+    {
+        await RegisterAsync();
+
+        var start = ActivationResultMapper.FromEmailStart(await _client.StartEmailActivationAsync(
+            new EmailActivationStartRequest(_installationId, DeviceToken, "a@example.invalid", "en"), default));
+        var transfer = ActivationResultMapper.FromTransferEmailVerify(await _client.VerifyTransferEmailOtpAsync(
+            new TransferEmailVerifyRequest(_installationId, DeviceToken, Guid.NewGuid(), "123456"), default));
+        var devices = await _client.GetTransferDevicesAsync(_installationId, DeviceToken, Guid.NewGuid(), default);
+
+        Assert.Equal(EmailActivationStartOutcome.BusinessError, start.Outcome);
+        Assert.Equal("Activation.Error.LicenseNotAvailable", ActivationReasonCodeMapper.MapToResourceKey(start.ReasonCode!));
+        Assert.False(transfer.Success);
+        Assert.Null(transfer.TransferChallengeId);
+        Assert.False(devices.Success);
+    }
+}
