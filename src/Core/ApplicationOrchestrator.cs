@@ -2402,7 +2402,8 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
             }
         });
 
-        // The snapshot is persisted only for a running active session; any other state clears it.
+        // The snapshot is persisted only for a running active session; any other state clears it,
+        // unless shutdown has begun.
         if (antiSleep.Mode != RuntimeMode.Passive && antiSleep.Health == HealthState.Ok)
         {
             _effectQueue.Enqueue(new ApplicationEffect
@@ -2432,7 +2433,9 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
                 {
                     if (!_effectQueue.IsDisposed)
                     {
-                        _persistenceCoordinator.ClearSnapshot("passive_transition");
+                        // The coordinator clears it, except while shutdown keeps the session for
+                        // the next autostart.
+                        _persistenceCoordinator.OnStateChanged(antiSleep);
                     }
                 }
             });

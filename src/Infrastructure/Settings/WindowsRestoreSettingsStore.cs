@@ -339,6 +339,15 @@ public sealed class WindowsRestoreSettingsStore
         if (!TryReadLanguageRestartSnapshotJson(out var json, out var readOutcome))
             return new LanguageRestartSnapshotReadResult(readOutcome, null, null, LanguageRestartNestedParseOutcome.RootInvalid);
 
+        return ParseLanguageRestartSnapshotRaw(json);
+    }
+
+    /// <summary>
+    /// The format and ownership parse of stored snapshot JSON, shared with
+    /// <see cref="LanguageRestartSnapshotV1Serializer.TryDeserialize"/>.
+    /// </summary>
+    internal static LanguageRestartSnapshotReadResult ParseLanguageRestartSnapshotRaw(string json)
+    {
         SnapshotRawDto? dto;
         try
         {
