@@ -561,14 +561,14 @@ public sealed class WindowsRestoreSettingsStore
         key.SetValue(valueName, value, RegistryValueKind.DWord);
     }
 
-    private static void DefaultWriteString(string subkey, string valueName, string value)
+    internal static void DefaultWriteString(string subkey, string valueName, string value)
     {
         using var key = Registry.CurrentUser.CreateSubKey(subkey, writable: true)
             ?? throw new InvalidOperationException("Registry subkey unavailable.");
         key.SetValue(valueName, value, RegistryValueKind.String);
     }
 
-    private static void DefaultDeleteValue(string subkey, string valueName)
+    internal static void DefaultDeleteValue(string subkey, string valueName)
     {
         // Nothing to delete when the key does not exist, and a missing value is not an error
         // either.
