@@ -410,9 +410,7 @@ public sealed class InstallerAcceptanceSyncCoordinator
     /// </summary>
     private static bool IsTransientStatusCode(System.Net.HttpStatusCode? statusCode)
     {
-        return statusCode == System.Net.HttpStatusCode.RequestTimeout
-               || statusCode == System.Net.HttpStatusCode.TooManyRequests
-               || (statusCode is not null && (int)statusCode >= 500);
+        return statusCode is { } status && A2ApiClient.IsTransientStatus(status);
     }
 
     /// <summary>

@@ -122,9 +122,10 @@ public sealed class A2ApiClientTests : IAsyncLifetime
     public async Task ActivationByKey_IsRefusedAndShownAsInvalidKey()
     {
         await RegisterAsync();
-        var supervisor = new LicenseSupervisor(
-            new InstallationIdProvider(new DpapiProtectedStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "store.dat"))),
-            new DpapiProtectedStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "store.dat")),
+        var store = new DpapiProtectedStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "store.dat"));
+        using var supervisor = new LicenseSupervisor(
+            new InstallationIdProvider(store),
+            store,
             new FingerprintProvider(new MachineIdentityReader(() => "machine")),
             _client,
             new LeaseVerifier(NullLogger.Instance, ServerConfig.Ed25519PublicKeyBase64),
