@@ -1261,13 +1261,17 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
 
         // The evaluation runs outside the lock; EvaluateOneMinuteWarning and EvaluateDueAction
         // re-read the state under the lock and re-check it.
+        // A timer can fire a little before the instant it was armed for, so its own callback
+        // evaluates at the later of now and that instant.
+        var nowUtc = _timeProvider.GetUtcNow();
+        var evaluateAtUtc = nowUtc > expectedDeadlineUtc ? nowUtc : expectedDeadlineUtc;
         if (kind == ScheduledPcActionTimerCallbackKind.WarningDue)
         {
-            EvaluateOneMinuteWarning(_timeProvider.GetUtcNow());
+            EvaluateOneMinuteWarning(evaluateAtUtc);
         }
         else
         {
-            EvaluateDueAction(_timeProvider.GetUtcNow(), ScheduledPcActionTransitionSource.AutomaticDue);
+            EvaluateDueAction(evaluateAtUtc, ScheduledPcActionTransitionSource.AutomaticDue);
         }
     }
 
@@ -1335,7 +1339,9 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
             }
         }
 
-        EvaluateDueAction(_timeProvider.GetUtcNow(), ScheduledPcActionTransitionSource.AutomaticDue);
+        // The anti-sleep timer can fire a little early; the linked action is due at its deadline.
+        var nowUtc = _timeProvider.GetUtcNow();
+        EvaluateDueAction(nowUtc > expectedDeadlineUtc ? nowUtc : expectedDeadlineUtc, ScheduledPcActionTransitionSource.AutomaticDue);
         return AntiSleepDeadlinePreExpiryResult.ClaimedAndHandled;
     }
 
