@@ -19,10 +19,11 @@ public static class LicenseServerStandIn
     private const int MaxOtpAttempts = 5;
 
     private sealed record Installation(Guid Id, string DeviceToken, string SupportId, DateTimeOffset RegisteredAt);
-    private sealed record Session(string Id, Guid InstallationId, string PlanCode, DateTimeOffset ExpiresAt);
-    private sealed class Challenge(Guid installationId, string code, DateTimeOffset expiresAt)
+    private sealed record Session(string Id, Guid InstallationId, string PlanCode, string? Email, DateTimeOffset ExpiresAt);
+    private sealed class Challenge(Guid installationId, string email, string code, DateTimeOffset expiresAt)
     {
         public Guid InstallationId { get; } = installationId;
+        public string Email { get; } = email;
         public string Code { get; } = code;
         public DateTimeOffset ExpiresAt { get; } = expiresAt;
         public int Attempts { get; set; }
@@ -116,11 +117,18 @@ public static class LicenseServerStandIn
                 return Error(401, "DEVICE_AUTHENTICATION", "Unknown installation or device token.");
             if (body.Text("legal_acceptance_id") is not { } acceptanceId || !legalAcceptances.TryGetValue(acceptanceId, out var acceptedBy) || acceptedBy != installation.Id)
                 return Error(422, "LEGAL_ACCEPTANCE_REQUIRED", "A legal acceptance of this installation is required.");
-            if (body.Id("owner_challenge_id") is { } challengeId
-                && (!challenges.TryGetValue(challengeId, out var challenge) || !challenge.Verified || challenge.InstallationId != installation.Id))
+            // An e-mail that another installation already bought with needs an owner challenge of
+            // this installation, verified for that e-mail; a challenge that is sent must be one.
+            var email = body.Text("email");
+            var ownerChallengeId = body.Id("owner_challenge_id");
+            var ownedElsewhere = sessions.Values.Any(s => s.InstallationId != installation.Id && string.Equals(s.Email, email, StringComparison.OrdinalIgnoreCase));
+            var ownerVerified = ownerChallengeId is { } challengeId && challenges.TryGetValue(challengeId, out var challenge)
+                && challenge.Verified && challenge.InstallationId == installation.Id && string.Equals(challenge.Email, email, StringComparison.OrdinalIgnoreCase);
+            if ((ownedElsewhere || ownerChallengeId is not null) && !ownerVerified)
                 return Error(409, "OWNER_AUTH_REQUIRED", "The owner e-mail is not verified.");
+            // The program's plans (PurchasePlans): 199, 399 and 599 RUB.
             var planCode = body.Text("plan_code");
-            var amount = planCode switch { "PC_1" => 490m, "PC_3" => 1190m, "PC_5" => 1790m, _ => 0m };
+            var amount = planCode switch { "PC_1" => 199m, "PC_3" => 399m, "PC_5" => 599m, _ => 0m };
             if (amount == 0m)
                 return Error(422, "PLAN_UNKNOWN", "Unknown plan code.");
 
@@ -128,7 +136,7 @@ public static class LicenseServerStandIn
             var key = installation.Id.ToString("N") + ":" + request.Headers["Idempotency-Key"];
             var session = sessionsByKey.GetOrAdd(key, _ =>
             {
-                var created = new Session(Guid.NewGuid().ToString("N"), installation.Id, planCode!, time.GetUtcNow() + SessionLifetime);
+                var created = new Session(Guid.NewGuid().ToString("N"), installation.Id, planCode!, email, time.GetUtcNow() + SessionLifetime);
                 sessions[created.Id] = created;
                 return created;
             });
@@ -150,7 +158,7 @@ public static class LicenseServerStandIn
                 return Error(404, "PURCHASE_SESSION_UNKNOWN", "Unknown purchase session.");
             if (Authenticate(session.InstallationId, request.Headers[DeviceTokenHeader]) is null)
                 return Error(401, "DEVICE_AUTHENTICATION", "The device token does not match.");
-            return Results.Json(new { Status = StatusOf(session, time), PurchaseKind = "NEW_LICENSE" });
+            return Results.Json(new { Status = StatusOf(session, time) });
         });
 
         app.MapGet("/pay/{id}", (string id) => Results.Content(
@@ -170,7 +178,7 @@ public static class LicenseServerStandIn
             var challengeId = Guid.NewGuid();
             var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             var now = time.GetUtcNow();
-            challenges[challengeId] = new Challenge(installation.Id, code, now + ChallengeLifetime);
+            challenges[challengeId] = new Challenge(installation.Id, email, code, now + ChallengeLifetime);
             Console.WriteLine($"[stand-in] owner code for {email} (challenge {challengeId:D}): {code}");
             return Results.Json(new { ChallengeId = challengeId, ResendAvailableAt = now + ResendDelay, ExpiresAt = now + ChallengeLifetime });
         });
@@ -213,9 +221,9 @@ public static class LicenseServerStandIn
                 SignedLease = (string?)null,
             })));
         app.MapPost("/api/transfer/email/start", (JsonElement json) =>
-            Refuse(json, _ => Results.Json(new { Success = false, ReasonCode = "LICENSE_KEY_INVALID", UserMessage = "No licence matches this key." })));
+            Refuse(json, _ => Results.Json(new { Success = false, ReasonCode = "LICENSE_KEY_INVALID" })));
         app.MapPost("/api/transfer/email/verify", (JsonElement json) =>
-            Refuse(json, _ => Results.Json(new { Success = false, ReasonCode = "OTP_INVALID", UserMessage = "No transfer is pending.", ChallengeId = (Guid?)null })));
+            Refuse(json, _ => Results.Json(new { Success = false, ReasonCode = "OTP_INVALID", ChallengeId = (Guid?)null })));
         app.MapGet("/api/transfer/devices", (Guid installation_id, HttpRequest request) =>
             Authenticate(installation_id, request.Headers[DeviceTokenHeader]) is null
                 ? Error(401, "DEVICE_AUTHENTICATION", "Unknown installation or device token.")

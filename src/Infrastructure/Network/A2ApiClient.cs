@@ -63,7 +63,7 @@ public sealed class A2ApiClient : IDisposable
             }
             catch (Exception ex) when (ex is JsonException or NotSupportedException)
             {
-                throw new LicenseCheckException(LicenseCheckFailureKind.Contract, "Licence response does not match the contract.", response.StatusCode, ex);
+                throw new LicenseCheckException(LicenseCheckFailureKind.Contract, "Licence response does not match the contract.", innerException: ex);
             }
         }
     }

@@ -65,6 +65,7 @@ public sealed class LeaseVerifier
         if (!TryReadString(payload, "lease_type", out var leaseType)
             || !TryReadString(payload, "installation_id", out var installationText) || !Guid.TryParse(installationText, out var installationId)
             || !TryReadString(payload, "support_id", out var supportId)
+            || new[] { "fingerprint_version", "iat", "exp" }.Any(name => payload.GetProperty(name).ValueKind != JsonValueKind.Number)
             || !payload.GetProperty("fingerprint_version").TryGetInt32(out var fingerprintVersion)
             || !TryReadString(payload, "fingerprint_hash", out var fingerprintHash) || !FingerprintProvider.TryDecodeRawHash(fingerprintHash, out var leaseBinding)
             || !payload.GetProperty("iat").TryGetInt64(out var issuedAtSeconds)

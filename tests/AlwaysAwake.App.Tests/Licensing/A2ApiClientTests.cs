@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using AlwaysAwake.App.Application.License;
 using AlwaysAwake.App.Domain.License;
 using AlwaysAwake.App.Infrastructure.Network;
 using AlwaysAwake.App.Infrastructure.Security;
 using AlwaysAwake.App.Infrastructure.Storage;
 using AlwaysAwake.App.Tests.Support;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace AlwaysAwake.App.Tests.Licensing;
@@ -48,13 +51,22 @@ public sealed class A2ApiClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CheckOfUnknownInstallation_IsDefinitiveWithItsStatus()
+    public async Task CheckOfUnknownInstallation_IsDefinitiveWithItsStatus_AndAnOffContractAnswerCarriesNone()
     {
-        var ex = await Assert.ThrowsAsync<LicenseCheckException>(() =>
-            _client.CheckLicenseAsync(new LicenseCheckRequest(_installationId, 2, FingerprintHash, DeviceToken), default));
+        var request = new LicenseCheckRequest(_installationId, 2, FingerprintHash, DeviceToken);
+        await using var offContract = WebApplication.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        offContract.MapPost("/api/licenses/check", () => Results.Text("\"not a licence\"", "application/json"));
+        await offContract.StartAsync();
+        using var offContractClient = new A2ApiClient(new Uri(offContract.Urls.First() + "/"));
+
+        var ex = await Assert.ThrowsAsync<LicenseCheckException>(() => _client.CheckLicenseAsync(request, default));
+        var contract = await Assert.ThrowsAsync<LicenseCheckException>(() => offContractClient.CheckLicenseAsync(request, default));
 
         Assert.Equal(LicenseCheckFailureKind.Definitive, ex.Kind);
         Assert.Equal(HttpStatusCode.NotFound, ex.StatusCode);
+        // LicenseSupervisor records a status-less failure as CONTRACT_ERROR rather than HTTP_200.
+        Assert.Equal(LicenseCheckFailureKind.Contract, contract.Kind);
+        Assert.Null(contract.StatusCode);
     }
 
     [Fact]
@@ -90,6 +102,46 @@ public sealed class A2ApiClientTests : IAsyncLifetime
         Assert.StartsWith(_server.BaseAddress.ToString(), session.ConfirmationUrl);
         Assert.Equal(PurchaseServerStatusKind.Pending, PurchaseServerStatusMapping.Map(pending.Status).Kind);
         Assert.Equal(PurchaseSessionStatus.Expired, PurchaseServerStatusMapping.Map(expired.Status).TerminalStatus);
+    }
+
+    [Fact]
+    public async Task PurchaseWithEmailOfAnotherInstallation_NeedsTheOwnerCodeAndStaysUnpaid()
+    {
+        var otherId = Guid.NewGuid();
+        await _client.RegisterInstallationAsync(new RegisterInstallationRequest(otherId, 2, FingerprintHash, "device-token-2", "PC"), default);
+        await PurchaseAsync(otherId, "device-token-2", null);
+        await RegisterAsync();
+
+        var refused = await Assert.ThrowsAsync<PurchaseSessionException>(() => PurchaseAsync(_installationId, DeviceToken, null));
+        var console = new StringWriter();
+        var previousOut = Console.Out;
+        Console.SetOut(console);
+        PurchaseOwnerStartResponse started;
+        try
+        {
+            started = await _client.StartPurchaseOwnershipAsync(new PurchaseOwnerStartRequest(_installationId, DeviceToken, "a@example.invalid", "en"), default);
+        }
+        finally
+        {
+            Console.SetOut(previousOut);
+        }
+
+        var code = Regex.Match(console.ToString(), $@"challenge {started.ChallengeId:D}\): (\d{{6}})").Groups[1].Value;
+        var verified = await _client.VerifyPurchaseOwnershipAsync(new PurchaseOwnerVerifyRequest(_installationId, DeviceToken, started.ChallengeId, code), default);
+        var session = await PurchaseAsync(_installationId, DeviceToken, started.ChallengeId);
+        var status = await _client.GetPurchaseSessionStatusAsync(session.PurchaseSessionId, DeviceToken, default);
+
+        Assert.Equal("OWNER_AUTH_REQUIRED", PurchaseCreateErrorMapper.Map(refused));
+        Assert.True(verified.Success);
+        Assert.Equal(PurchaseServerStatusKind.Pending, PurchaseServerStatusMapping.Map(status.Status).Kind);
+    }
+
+    private async Task<CreatePurchaseSessionResponse> PurchaseAsync(Guid installationId, string deviceToken, Guid? ownerChallengeId)
+    {
+        var acceptance = await _client.CreateLegalAcceptanceAsync(
+            new CreateLegalAcceptanceRequest(installationId, "a@example.invalid", "PC_1", ["PERSONAL_DATA_CONSENT"], "en", "2026-12-01T09:00:00Z", "1.0.0"), default);
+        var request = new CreatePurchaseSessionRequest(installationId, "PC_1", "a@example.invalid", "sbp", "en", acceptance.LegalAcceptanceId, ownerChallengeId);
+        return await _client.CreatePurchaseSessionAsync(request, "key-" + installationId.ToString("N"), deviceToken, default);
     }
 
     [Fact]
