@@ -848,8 +848,7 @@ public partial class MainWindow : Window
         var autostartMessage = AutostartSettingsUi.GetInlineMessage(autostartSnapshot);
         var restoreMessage = RestoreSettingsUi.GetInlineMessage(
             autostartSnapshot,
-            restoreFileResult,
-            lastWriteFailed: false)
+            restoreFileResult)
             ?? autostartMessage;
         SetInlineMessage(InlineMessageTextBlock, restoreMessage);
     }

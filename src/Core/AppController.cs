@@ -626,7 +626,7 @@ public sealed partial class AppController : IDisposable
                 RuntimeMode.Passive,
                 -1,
                 "LicenseInvalid",
-                stateIsKnown: true);
+                isFallbackAttempt: true);
             return ApplyAdapterResult(
                 licenseFail,
                 _current.PreferredKeepDisplayOn,

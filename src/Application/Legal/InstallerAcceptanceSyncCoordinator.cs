@@ -410,7 +410,9 @@ public sealed class InstallerAcceptanceSyncCoordinator
     /// </summary>
     private static bool IsTransientStatusCode(System.Net.HttpStatusCode? statusCode)
     {
-        return statusCode is { } status && A2ApiClient.IsTransientStatus(status);
+        return statusCode == System.Net.HttpStatusCode.RequestTimeout
+               || statusCode == System.Net.HttpStatusCode.TooManyRequests
+               || (statusCode is not null && (int)statusCode >= 500);
     }
 
     /// <summary>

@@ -131,7 +131,7 @@ public sealed class A2ApiClient : IDisposable
     public void Dispose() => _http.Dispose();
 
     /// <summary>408, 429 and server errors may pass; any other error status is the server's answer.</summary>
-    internal static bool IsTransientStatus(HttpStatusCode status) =>
+    private static bool IsTransientStatus(HttpStatusCode status) =>
         status is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests || (int)status >= 500;
 
     private async Task<T> PostAsync<T>(string route, object request, CancellationToken cancellationToken)

@@ -16,6 +16,6 @@ public sealed record PowerAdapterResult(
     public static PowerAdapterResult Succeeded(RuntimeMode actualMode) =>
         new(true, actualMode, 0, null, true);
 
-    public static PowerAdapterResult Failed(RuntimeMode actualMode, int win32ErrorCode, string? failedOperation, bool stateIsKnown) =>
-        new(false, actualMode, win32ErrorCode, failedOperation, stateIsKnown);
+    public static PowerAdapterResult Failed(RuntimeMode actualMode, int win32ErrorCode, string? failedOperation, bool isFallbackAttempt) =>
+        new(false, actualMode, win32ErrorCode, failedOperation, isFallbackAttempt);
 }

@@ -53,7 +53,7 @@ public sealed class WindowsPowerRequestAdapter : IPowerRequestAdapter, IDisposab
             Domain.RuntimeMode.Passive => TransitionToPassive(),
             Domain.RuntimeMode.PreventSleep => ApplyPreventSleep(),
             Domain.RuntimeMode.PreventSleepAndKeepDisplayOn => ApplyPreventSleepAndKeepDisplayOn(),
-            _ => PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, 0, "UnknownMode", stateIsKnown: true)
+            _ => PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, 0, "UnknownMode", isFallbackAttempt: true)
         };
     }
 
@@ -218,7 +218,7 @@ public sealed class WindowsPowerRequestAdapter : IPowerRequestAdapter, IDisposab
 
         if (!success)
         {
-            return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, lastError, failedOp, stateIsKnown: false);
+            return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, lastError, failedOp, isFallbackAttempt: false);
         }
 
         return PowerAdapterResult.Succeeded(Domain.RuntimeMode.Passive);
@@ -283,7 +283,7 @@ public sealed class WindowsPowerRequestAdapter : IPowerRequestAdapter, IDisposab
 
     /// <summary>
     /// Any failure drops all held requests and the handle, so the adapter always ends in Passive
-    /// rather than a partial mode. The state-known flag is set only when the cleanup result reports a
+    /// rather than a partial mode. The fallback flag is set only when the cleanup result reports a
     /// known state.
     /// </summary>
     private PowerAdapterResult PerformFailureCleanup(int win32Error, string? failedOperation)
@@ -291,10 +291,10 @@ public sealed class WindowsPowerRequestAdapter : IPowerRequestAdapter, IDisposab
         var cleanup = TransitionToPassive();
         if (!cleanup.IsStateKnown)
         {
-            return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, win32Error, failedOperation, stateIsKnown: false);
+            return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, win32Error, failedOperation, isFallbackAttempt: false);
         }
 
-        return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, win32Error, failedOperation, stateIsKnown: true);
+        return PowerAdapterResult.Failed(Domain.RuntimeMode.Passive, win32Error, failedOperation, isFallbackAttempt: true);
     }
 
     /// <summary>

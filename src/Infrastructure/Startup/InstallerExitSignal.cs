@@ -24,11 +24,14 @@ public static class InstallerExitSignal
         }
     }
 
-    /// <summary>True once no instance holds the single-instance guard, or none was running.</summary>
+    /// <summary>
+    /// True once the running instance has let go of the single-instance guard within the timeout;
+    /// false when it has not, or when no instance was running.
+    /// </summary>
     public static bool WaitForInstanceExit(TimeSpan timeout)
     {
         if (!Mutex.TryOpenExisting(SingleInstanceGuard.MutexName, out var mutex))
-            return true;
+            return false;
 
         using (mutex)
         {

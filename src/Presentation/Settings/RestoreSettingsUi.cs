@@ -39,7 +39,7 @@ public static class RestoreSettingsUi
     public static string? GetInlineMessage(
         AutostartSnapshot autostartSnapshot,
         RestorePreferenceReadResult restorePreference,
-        bool lastWriteFailed)
+        bool lastWriteFailed = false)
     {
         // Checks run by priority and only the first match is shown, so a failed write hides any
         // read or context problem.
