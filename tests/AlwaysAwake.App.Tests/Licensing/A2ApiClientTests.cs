@@ -88,12 +88,9 @@ public sealed class A2ApiClientTests : IAsyncLifetime
     public async Task PurchaseSession_StaysUnpaidUntilItExpires()
     {
         await RegisterAsync();
-        var acceptance = await _client.CreateLegalAcceptanceAsync(
-            new CreateLegalAcceptanceRequest(_installationId, "a@example.invalid", "PC_1", ["PERSONAL_DATA_CONSENT"], "en", "2026-12-01T09:00:00Z", "1.0.0"), default);
-        var request = new CreatePurchaseSessionRequest(_installationId, "PC_1", "a@example.invalid", "bank_card", "en", acceptance.LegalAcceptanceId);
 
-        var session = await _client.CreatePurchaseSessionAsync(request, "key-1", DeviceToken, default);
-        var again = await _client.CreatePurchaseSessionAsync(request, "key-1", DeviceToken, default);
+        var session = await PurchaseAsync(_installationId, DeviceToken, null);
+        var again = await PurchaseAsync(_installationId, DeviceToken, null);
         var pending = await _client.GetPurchaseSessionStatusAsync(session.PurchaseSessionId, DeviceToken, default);
         _server.Time.Advance(session.ExpiresAt - _server.Time.GetUtcNow());
         var expired = await _client.GetPurchaseSessionStatusAsync(session.PurchaseSessionId, DeviceToken, default);
