@@ -983,6 +983,10 @@ public partial class App : System.Windows.Application
 
         _scheduledTimerCoordinator = null;
 
+        // The state handler calls the orchestrator, so it is detached while the controller is still
+        // set and before the orchestrator is nulled.
+        UnsubscribeHandlers();
+
         try
         {
             _orchestrator?.Dispose();
@@ -1048,7 +1052,6 @@ public partial class App : System.Windows.Application
             // NOOP CALLED: Final shutdown diagnostic must not mask cleanup.
         }
 
-        UnsubscribeHandlers();
         // Marks cleanup done before the Shutdown call below. The OnExit that Shutdown raises then
         // skips a second RunShutdownCore.
         Interlocked.Exchange(ref _cleanupCompleted, 1);

@@ -28,6 +28,11 @@ public sealed partial class AppController : IDisposable
     /// it to act only when nothing changed since the caller read it.
     /// </summary>
     private long _antiSleepMutationRevision;
+    /// <summary>
+    /// The state the last revision bump saw. The bump runs after the changing call releases
+    /// _gate, so a different _current means a change whose bump is still to come.
+    /// </summary>
+    private RuntimeState _revisionState;
     private bool _disposed;
 
     public AppController(
@@ -45,6 +50,7 @@ public sealed partial class AppController : IDisposable
         _preExpiryBridge = preExpiryBridge;
         _licenseSupervisor = licenseSupervisor;
         _current = RuntimeState.Initial(preferredKeepDisplayOn: false);
+        _revisionState = _current;
 
         _logger.LogCoreStarted();
         if (_licenseSupervisor is not null)
@@ -195,9 +201,9 @@ public sealed partial class AppController : IDisposable
         lock (_gate)
         {
             ThrowIfDisposed();
-            // A stale revision means another change happened since the caller looked, so this call
-            // does nothing and reports false.
-            if (_antiSleepMutationRevision != expectedRevision)
+            // A stale revision, or a change not yet counted in it, means another change happened
+            // since the caller looked, so this call does nothing and reports false.
+            if (_antiSleepMutationRevision != expectedRevision || !ReferenceEquals(_current, _revisionState))
             {
                 return false;
             }
@@ -748,6 +754,7 @@ public sealed partial class AppController : IDisposable
         lock (_gate)
         {
             _antiSleepMutationRevision++;
+            _revisionState = _current;
         }
 
         RaiseStateChanged(snapshot);

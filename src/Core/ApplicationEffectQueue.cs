@@ -283,7 +283,15 @@ public sealed class ApplicationEffectQueue : IDisposable
             // Executes outside the lock so effect code can enqueue without deadlocking.
             if (effect is not null)
             {
-                ExecuteEffect(effect);
+                try
+                {
+                    ExecuteEffect(effect);
+                }
+                catch (Exception)
+                {
+                    // A failing effect is dropped: thrown on the pool thread it would end the
+                    // process, and leaving the loop here would stop every later effect.
+                }
             }
         }
     }

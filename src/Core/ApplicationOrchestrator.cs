@@ -2303,7 +2303,13 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
             return;
         }
 
-        _suppressProvenanceTracking++;
+        // The counter is shared with the arm path, which changes it under _gate; this runs outside
+        // the lock, so each change takes the lock too.
+        lock (_gate)
+        {
+            _suppressProvenanceTracking++;
+        }
+
         try
         {
             // The controller disables only if its revision still equals the captured one, which
@@ -2316,7 +2322,10 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
         }
         finally
         {
-            _suppressProvenanceTracking--;
+            lock (_gate)
+            {
+                _suppressProvenanceTracking--;
+            }
         }
 
         var after = _appController.Current;

@@ -12,6 +12,11 @@ public sealed class PresentationDeadlineScheduler : IDisposable
     private readonly TimeProvider _timeProvider;
     private readonly Action _requestRender;
     private readonly PresentationVisibilityState _visibilityState;
+    /// <summary>
+    /// Timer ticks reschedule on a pool thread while state and visibility events do so on the UI
+    /// thread, so those calls and Dispose take this lock around the timer and deadlines.
+    /// </summary>
+    private readonly object _gate = new();
     private ITimer? _timer;
     private DateTimeOffset? _antiSleepDeadline;
     private DateTimeOffset? _scheduledDeadline;
@@ -39,13 +44,21 @@ public sealed class PresentationDeadlineScheduler : IDisposable
             return;
         }
 
-        Reschedule();
+        lock (_gate)
+        {
+            Reschedule();
+        }
+
         _requestRender();
     }
 
     private void OnStateChanged(object? sender, ApplicationUiSnapshot snapshot)
     {
-        Synchronize(snapshot);
+        lock (_gate)
+        {
+            Synchronize(snapshot);
+        }
+
         _requestRender();
     }
 
@@ -151,7 +164,10 @@ public sealed class PresentationDeadlineScheduler : IDisposable
         // Render first, then arm the next tick. The tick then re-reads the visibility and
         // deadlines.
         _requestRender();
-        Reschedule();
+        lock (_gate)
+        {
+            Reschedule();
+        }
     }
 
     public void Dispose()
@@ -163,8 +179,11 @@ public sealed class PresentationDeadlineScheduler : IDisposable
 
         _uiStore.StateChanged -= OnStateChanged;
         _visibilityState.Changed -= OnVisibilityChanged;
-        _timer?.Dispose();
-        _timer = null;
-        _disposed = true;
+        lock (_gate)
+        {
+            _timer?.Dispose();
+            _timer = null;
+            _disposed = true;
+        }
     }
 }

@@ -550,8 +550,8 @@ public sealed class LicenseSupervisor : IDisposable
         {
             if (_disposed) return _current;
             // Records compare by value, so an identical state raises no event and does not bump
-            // Generation.
-            if (_current != next)
+            // Generation; the incoming Generation is left out of the comparison.
+            if (_current != next with { Generation = _current.Generation })
             {
                 // Generation is taken from the current state, not from the incoming one. It counts
                 // applied changes: for example 4 becomes 5.

@@ -190,7 +190,7 @@ public partial class PurchaseWindow : Window
         SetLoading(true, AppResources.Get("Purchase.Status.CheckingLicense"));
         try
         {
-            var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
             var (licenseState, error) = await _supervisor.CheckLicenseDetailedAsync(cts.Token);
             if (error is not null)
             {
@@ -373,7 +373,7 @@ public partial class PurchaseWindow : Window
         if (!HasReusableLegalAcceptance(email, selectedPlan.Code))
         {
             SetLoading(true, AppResources.Get("Purchase.Status.SavingLegalConsent"));
-            var legalCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var legalCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
             var acceptance = await _coordinator.CreateLegalAcceptanceAsync(selectedPlan.Code, email, legalCts.Token);
             SetLoading(false);
             // A blank id means the server did not record consent. The flow stops here, because a
@@ -417,7 +417,7 @@ public partial class PurchaseWindow : Window
         // sbp.
         var paymentMethod = BankCardRadioButton.IsChecked == true ? "bank_card" : "sbp";
 
-        var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
         var result = await _coordinator.CreateSessionAsync(_pendingPlan.Code, _pendingEmail, paymentMethod,
             _legalAcceptanceId, cts.Token);
         SetLoading(false);
@@ -596,14 +596,17 @@ public partial class PurchaseWindow : Window
         SetLoading(true, AppResources.Get("Purchase.Status.CheckingLicense"));
         try
         {
-            var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
             if (_coordinator.CurrentSession is not null)
             {
                 await _coordinator.RefreshSessionAndLicenseAsync(cts.Token);
             }
-            else
+            else if ((await _supervisor.CheckLicenseDetailedAsync(cts.Token)).Error is not null)
             {
-                await _supervisor.CheckLicenseDetailedAsync(cts.Token);
+                // A failed check shows the network error, as an exception below does.
+                ShowState(AppResources.Get("Purchase.Reason.NetworkError.Title"),
+                    AppResources.Get("Purchase.Reason.NetworkError.Desc"), close: true);
+                return;
             }
 
             if (PurchaseWindowFlowState.ShouldShowPaymentConfirmed(

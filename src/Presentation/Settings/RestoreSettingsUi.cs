@@ -53,16 +53,16 @@ public static class RestoreSettingsUi
             return ReadErrorMessage;
         }
 
-        // Every context other than the installed executable, including VerificationError, returns
-        // here, so the VerificationError branch below is reached only if this order changes.
-        if (autostartSnapshot.ExecutionContext != ExecutionContext.InstalledCurrentExecutable)
-        {
-            return AutostartSettingsUi.PortableMessage;
-        }
-
+        // VerificationError comes first, since every other context than the installed executable
+        // shows the portable message.
         if (autostartSnapshot.ExecutionContext == ExecutionContext.VerificationError)
         {
             return AutostartSettingsUi.VerificationErrorMessage;
+        }
+
+        if (autostartSnapshot.ExecutionContext != ExecutionContext.InstalledCurrentExecutable)
+        {
+            return AutostartSettingsUi.PortableMessage;
         }
 
         if (autostartSnapshot.ActualState == AutostartActualState.ReadError)

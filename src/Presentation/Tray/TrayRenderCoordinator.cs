@@ -56,9 +56,9 @@ public sealed class TrayRenderCoordinator : IDisposable
         // disposal and rolls back the reservation.
         TestSeamAfterReserveBeforeSubscribe?.Invoke();
 
-        lock (_lifecycleGate)
+        try
         {
-            try
+            lock (_lifecycleGate)
             {
                 ThrowIfDisposedLocked();
                 // Subscribes before the initial render so a state change during that render still
@@ -67,13 +67,20 @@ public sealed class TrayRenderCoordinator : IDisposable
                 // A renderer that disposes this coordinator during subscription must not be
                 // called.
                 ThrowIfDisposedLocked();
-                RenderCurrentSnapshotOnDispatcher();
             }
-            catch
+
+            // Renders outside the lock: waiting on the dispatcher while holding it deadlocks with
+            // a UI thread that waits for the lock, for example in Dispose.
+            RenderCurrentSnapshotOnDispatcher();
+        }
+        catch
+        {
+            lock (_lifecycleGate)
             {
                 RollbackAttachLocked();
-                throw;
             }
+
+            throw;
         }
     }
 
