@@ -21,8 +21,6 @@ using AlwaysAwake.App.Presentation.Settings;
 using AlwaysAwake.App.Presentation.Tray;
 using AlwaysAwake.App.Timing;
 using AlwaysAwake.App.Domain;
-using AlwaysAwake.App;
-
 
 namespace AlwaysAwake.App;
 
@@ -200,11 +198,10 @@ public partial class App : System.Windows.Application
         try
         {
             var configuredRaw = UiLanguageResolver.ToCanonicalRaw(_bootstrapResult.Configured);
-            var prefersRussian = _bootstrapResult.EffectiveLanguage == EffectiveUiLanguage.Ru ? "ru" : "en";
-            // This relies on Ok having the lowest numeric value among the outcomes. Any outcome
-            // above Ok counts as a fallback, so a read that fell back to defaults logs true.
-            var fallbacks = (uint)_bootstrapResult.ReadOutcome > (uint)UiLanguageReadOutcome.Ok;
-            _logger.LogUiCultureBootstrap(configuredRaw, prefersRussian, fallbacks);
+            var effectiveRaw = _bootstrapResult.EffectiveLanguage == EffectiveUiLanguage.Ru ? "ru" : "en";
+            // Any outcome other than Ok means the read fell back to defaults.
+            var readFailed = _bootstrapResult.ReadOutcome != UiLanguageReadOutcome.Ok;
+            _logger.LogUiCultureBootstrap(configuredRaw, effectiveRaw, readFailed);
             _logger.LogApplicationStarted();
             _notificationDiagnosticLogState = new NotificationDiagnosticLogState();
             _autostartRegistryManager = new WindowsAutostartRegistryManager(_logger);
@@ -259,14 +256,14 @@ public partial class App : System.Windows.Application
                 _scheduledStore,
                 _scheduledTimerCoordinator,
                 _preExpiryBridge,
-                _effectQueue!,
+                _effectQueue,
                 _controller,
                 RequestShutdownCore);
 
             _warningWindowCoordinator = new ScheduledPcActionWarningWindowCoordinator(
-                _uiStore!,
+                _uiStore,
                 timeProvider,
-                _logger!,
+                _logger,
                 Dispatcher);
 
             _orchestrator = new ApplicationOrchestrator(
@@ -276,7 +273,7 @@ public partial class App : System.Windows.Application
                 _scheduledTimerCoordinator,
                 _preferenceService,
                 _uiStore,
-                _effectQueue!,
+                _effectQueue,
                 _persistenceCoordinator,
                 new InitiateShutdownSystemActionAdapter(null, _logger),
                 _fatalShutdownCoordinator,
@@ -366,11 +363,11 @@ public partial class App : System.Windows.Application
             
             _iconSet = new TrayIconSet();
 
-            _renderCoordinator = new TrayRenderCoordinator(_uiStore!, Dispatcher, timeProvider);
+            _renderCoordinator = new TrayRenderCoordinator(_uiStore, Dispatcher, timeProvider);
             _themeProvider = new WindowsTrayThemeProvider(_renderCoordinator.RequestRender);
             _tooltipScheduler = new TrayTooltipScheduler(_renderCoordinator.RequestRender, timeProvider);
             _presentationDeadlineScheduler = new PresentationDeadlineScheduler(
-                _uiStore!,
+                _uiStore,
                 _renderCoordinator.RequestRender,
                 _presentationVisibilityState,
                 timeProvider);
@@ -421,13 +418,13 @@ public partial class App : System.Windows.Application
             { _logger?.LogTrayInitializationFailed(); }
             catch
             {
-                // NOOP CALLED: Tray logging is diagnostic during early startup failure.
+                // Tray logging is diagnostic during early startup failure.
             }
             try
             { _logger?.LogWindowsApiFailure("TrayStartup", ex.HResult); }
             catch
             {
-                // NOOP CALLED: Tray logging is diagnostic during early startup failure.
+                // Tray logging is diagnostic during early startup failure.
             }
 
             ShowLocalizedMessage(
@@ -446,7 +443,7 @@ public partial class App : System.Windows.Application
     /// is synced afterwards. One 30-second budget covers registration and sync together, so a slow
     /// registration leaves less time for the sync.
     /// </summary>
-    private async System.Threading.Tasks.Task CompleteLicensingStartupAsync(TimeProvider timeProvider)
+    private async Task CompleteLicensingStartupAsync(TimeProvider timeProvider)
     {
         if (_installationRegistrar is null || _licenseSupervisor is null || _installerAcceptanceSyncCoordinator is null)
         {
@@ -455,7 +452,7 @@ public partial class App : System.Windows.Application
 
         try
         {
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var registration = await _installationRegistrar.EnsureRegisteredAsync(cts.Token).ConfigureAwait(false);
             _licenseSupervisor.BeginDelayedLicenseCheck(LicenseCheckPhase.Startup);
             // The restore is applied only when the licence currently allows a power request.
@@ -470,11 +467,11 @@ public partial class App : System.Windows.Application
                 .SyncAsync(registration.InstallationId, cts.Token)
                 .ConfigureAwait(false);
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             _logger?.LogInformation("license_startup_orchestration_cancelled");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger?.LogError("license_startup_orchestration_failed", ex);
         }
@@ -702,7 +699,7 @@ public partial class App : System.Windows.Application
         _activateLicenseWindow.Show();
     }
 
-    private async System.Threading.Tasks.Task RefreshLicenseAfterActivationWindowClosedAsync()
+    private async Task RefreshLicenseAfterActivationWindowClosedAsync()
     {
         if (_licenseSupervisor is null || _logger is null)
         {
@@ -714,10 +711,10 @@ public partial class App : System.Windows.Application
         {
             // Bounded to 20 seconds. A timeout or failure is logged, and the settings refresh
             // below still runs.
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             await _licenseSupervisor.CheckLicenseAsync(cts.Token).ConfigureAwait(false);
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             _logger.LogError("network_error: Reason=RefreshAfterActivationWindowClosed", exception);
         }
@@ -727,7 +724,7 @@ public partial class App : System.Windows.Application
         await Dispatcher.InvokeAsync(() => _settingsWindowCoordinator?.RefreshLicenseFromSupervisor());
     }
 
-    private async System.Threading.Tasks.Task RefreshLicenseAfterPurchaseWindowClosedAsync()
+    private async Task RefreshLicenseAfterPurchaseWindowClosedAsync()
     {
         if (_licenseSupervisor is null || _logger is null)
         {
@@ -737,10 +734,10 @@ public partial class App : System.Windows.Application
         _logger.LogInformation("license_ui_fresh_refresh_after_purchase_window_closed");
         try
         {
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             await _licenseSupervisor.CheckLicenseAsync(cts.Token).ConfigureAwait(false);
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             _logger.LogError("purchase_final_license_check_failed", exception);
         }
@@ -886,13 +883,13 @@ public partial class App : System.Windows.Application
                 }
                 catch
                 {
-                    // NOOP CALLED: persistence cleanup token guard blocks late writes; deactivation is best-effort.
+                    // Persistence cleanup token guard blocks late writes; deactivation is best-effort.
                 }
             }
         }
         catch
         {
-            // NOOP CALLED: BeginShutdownCleanup is itself best-effort; broader protection still attempted.
+            // BeginShutdownCleanup is itself best-effort; broader protection still attempted.
         }
 
         try
@@ -901,7 +898,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Window may already be closing.
+            // Window may already be closing.
         }
 
         try
@@ -910,7 +907,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Window may already be closing during explicit application shutdown.
+            // Window may already be closing during explicit application shutdown.
         }
 
         try
@@ -919,7 +916,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Window may already be closing.
+            // Window may already be closing.
         }
 
         try
@@ -931,7 +928,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Drain is cancellation-responsive and disposal is idempotent.
+            // Drain is cancellation-responsive and disposal is idempotent.
         }
 
         _effectQueue = null;
@@ -942,7 +939,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Scheduler disposal is idempotent and diagnostic failures are ignorable.
+            // Scheduler disposal is idempotent and diagnostic failures are ignorable.
         }
 
         _presentationDeadlineScheduler = null;
@@ -953,7 +950,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Disposal is idempotent and diagnostic failures are ignorable.
+            // Disposal is idempotent and diagnostic failures are ignorable.
         }
 
         _resumeObserver = null;
@@ -967,7 +964,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: The gate detaches before coordination disposal and is disposed last.
+            // The gate detaches before coordination disposal and is disposed last.
         }
 
         _preExpiryBridge = null;
@@ -978,7 +975,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Disposal is idempotent and diagnostic failures are ignorable.
+            // Disposal is idempotent and diagnostic failures are ignorable.
         }
 
         _scheduledTimerCoordinator = null;
@@ -993,7 +990,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Dispose is idempotent - safe to call even after partial explicit exit.
+            // Dispose is idempotent - safe to call even after partial explicit exit.
         }
 
         _orchestrator = null;
@@ -1009,7 +1006,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Disposing the store is idempotent and diagnostic failures are ignorable.
+            // Disposing the store is idempotent and diagnostic failures are ignorable.
         }
 
         _uiStore = null;
@@ -1027,7 +1024,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Dispose is idempotent - safe to call even after partial explicit exit.
+            // Dispose is idempotent - safe to call even after partial explicit exit.
         }
 
         _trayPresenter = null;
@@ -1038,7 +1035,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Disposal is intentionally idempotent at the adapter level.
+            // Disposal is intentionally idempotent at the adapter level.
         }
 
         _controller = null;
@@ -1049,7 +1046,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Final shutdown diagnostic must not mask cleanup.
+            // Final shutdown diagnostic must not mask cleanup.
         }
 
         // Marks cleanup done before the Shutdown call below. The OnExit that Shutdown raises then
@@ -1066,7 +1063,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Dispose failures of network/coordination pieces are diagnostic-only during shutdown.
+            // Dispose failures of network/coordination pieces are diagnostic-only during shutdown.
         }
 
         // Set when called from OnExit, where the application is already shutting down and calling
@@ -1079,7 +1076,7 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // NOOP CALLED: Already in explicit-exit shutdown; reentrant OnExit no-ops cleanup safely.
+                // Already in explicit-exit shutdown; reentrant OnExit no-ops cleanup safely.
             }
         }
     }
@@ -1103,7 +1100,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Dispose is idempotent - safe to call even after partial explicit exit.
+            // Dispose is idempotent - safe to call even after partial explicit exit.
         }
 
         _trayPresenter = null;
@@ -1116,7 +1113,7 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // NOOP CALLED: Partial startup should clean already-created resources best-effort.
+                // Partial startup should clean already-created resources best-effort.
             }
 
             try
@@ -1125,7 +1122,7 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // NOOP CALLED: Partial startup should clean already-created resources best-effort.
+                // Partial startup should clean already-created resources best-effort.
             }
 
             try
@@ -1134,7 +1131,7 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // NOOP CALLED: Partial startup should clean already-created resources best-effort.
+                // Partial startup should clean already-created resources best-effort.
             }
 
             try
@@ -1143,7 +1140,7 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // NOOP CALLED: Partial startup should clean already-created resources best-effort.
+                // Partial startup should clean already-created resources best-effort.
             }
         }
 
@@ -1153,7 +1150,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the queue before later construction throws.
+            // Partial startup may create the queue before later construction throws.
         }
 
         _effectQueue = null;
@@ -1164,7 +1161,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup must clean already-created resources best-effort.
+            // Partial startup must clean already-created resources best-effort.
         }
 
         _presentationDeadlineScheduler = null;
@@ -1175,7 +1172,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup must clean already-created resources best-effort.
+            // Partial startup must clean already-created resources best-effort.
         }
 
         _resumeObserver = null;
@@ -1187,7 +1184,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the bridge before later construction throws.
+            // Partial startup may create the bridge before later construction throws.
         }
 
         _preExpiryBridge = null;
@@ -1198,7 +1195,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the timer before later construction throws.
+            // Partial startup may create the timer before later construction throws.
         }
 
         _scheduledTimerCoordinator = null;
@@ -1209,7 +1206,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the orchestrator before later construction throws.
+            // Partial startup may create the orchestrator before later construction throws.
         }
 
         _orchestrator = null;
@@ -1225,7 +1222,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup should clean already-created resources best-effort.
+            // Partial startup should clean already-created resources best-effort.
         }
 
         _uiStore = null;
@@ -1241,7 +1238,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the controller before tray construction throws.
+            // Partial startup may create the controller before tray construction throws.
         }
 
         _controller = null;
@@ -1252,7 +1249,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create the timer before controller construction throws.
+            // Partial startup may create the timer before controller construction throws.
         }
 
         _timerCoordinator = null;
@@ -1263,7 +1260,7 @@ public partial class App : System.Windows.Application
         }
         catch
         {
-            // NOOP CALLED: Partial startup may create power adapter before controller construction throws.
+            // Partial startup may create power adapter before controller construction throws.
         }
 
         _power = null;

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     private readonly SettingsWindowDraftLoader _draftLoader;
     private readonly SettingsWindowCommitCoordinator _commitCoordinator;
     private readonly PresentationVisibilityState? _visibilityState;
-    private readonly global::AlwaysAwake.App.Application.License.LicenseSupervisor? _licenseSupervisor;
+    private readonly LicenseSupervisor? _licenseSupervisor;
     private readonly Action? _openPurchaseWindow;
     private readonly Action? _openActivateLicenseWindow;
 
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         LanguageRestartService languageRestartService,
         SettingsWindowDraftLoader draftLoader,
         SettingsWindowCommitCoordinator commitCoordinator,
-        global::AlwaysAwake.App.Application.License.LicenseSupervisor? licenseSupervisor = null,
+        LicenseSupervisor? licenseSupervisor = null,
         Action? openPurchaseWindow = null,
         Action? openActivateLicenseWindow = null,
         PresentationVisibilityState? visibilityState = null)

@@ -668,7 +668,7 @@ public sealed partial class AppController : IDisposable
         TimerSelectionKind selection)
     {
         // An unknown adapter state and a known failure both stop in a passive error state.
-        // stateIsKnown records whether the OS state can be trusted.
+        // isNativeStateKnown records whether the OS state can be trusted.
         if (!result.IsStateKnown)
         {
             _logger.LogWindowsApiFailure(result.FailedOperation ?? "Unknown", result.Win32ErrorCode);

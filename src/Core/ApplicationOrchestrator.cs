@@ -1400,12 +1400,11 @@ public sealed class ApplicationOrchestrator : IAntiSleepDeadlinePreExpiryHandler
             // The row moves to Triggering and timers are cancelled before the lock is released.
             // Concurrent callers see the Triggering state and IsBusyLocked rejects them, so the
             // request is issued once.
-            var executing = scheduled;
             _scheduledTimerCoordinator.CancelAll();
-            _scheduledStore.Set(_scheduledController.TransitionToTriggering(executing));
+            _scheduledStore.Set(_scheduledController.TransitionToTriggering(scheduled));
             _mutationSequence++;
             PublishLocked();
-            requestToExecute = executing;
+            requestToExecute = scheduled;
         }
 
         // The system request is made outside the lock because it calls into the OS and logs, and

@@ -44,12 +44,12 @@ public sealed class LanguageRestartStartupCoordinator(
 				logger.LogLanguageRestartSnapshotInvalid(read.InvalidReason ?? read.Outcome.ToString());
 				// Unusable snapshots are deleted best effort; a failed delete is logged but does
 				// not change the outcome.
-				this.LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "invalid");
+				LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "invalid");
 				return new(null, LanguageRestartStartupOutcome.SnapshotInvalid);
 
 			case LanguageRestartSnapshotReadOutcome.Expired:
 				logger.LogLanguageRestartSnapshotExpired();
-				this.LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "expired");
+				LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "expired");
 				return new(null, LanguageRestartStartupOutcome.SnapshotInvalid);
 
 			case LanguageRestartSnapshotReadOutcome.Ok:
@@ -59,7 +59,7 @@ public sealed class LanguageRestartStartupCoordinator(
 
 			default:
 				logger.LogLanguageRestartSnapshotInvalid("unknown_outcome");
-				this.LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "invalid");
+				LogBestEffortDelete(settingsStore.TryDeleteLanguageRestartSnapshotBestEffort(expectedRestartId), "invalid");
 				return new(null, LanguageRestartStartupOutcome.SnapshotInvalid);
 		}
 	}
@@ -103,7 +103,7 @@ public sealed class LanguageRestartStartupCoordinator(
 		if (snapshot.Mode == RuntimeMode.Passive)
 		{
 			controller.SetPreferredKeepDisplayOn(snapshot.KeepDisplay);
-			this.RestoreScheduledIfPresent(snapshot);
+			RestoreScheduledIfPresent(snapshot);
 			return LanguageRestartStartupOutcome.PassiveRestored;
 		}
 
@@ -137,7 +137,7 @@ public sealed class LanguageRestartStartupCoordinator(
 		}
 
 		logger.LogLanguageRestartRestoreSucceeded(controller.Current.Mode.ToString());
-		this.RestoreScheduledIfPresent(snapshot);
+		RestoreScheduledIfPresent(snapshot);
 		return LanguageRestartStartupOutcome.ActiveRestored;
 	}
 
@@ -146,7 +146,7 @@ public sealed class LanguageRestartStartupCoordinator(
 		logger.LogLanguageRestartRestoreSkipped("deadline_expired");
 		persistenceCoordinator.ClearSnapshot("restore_expired");
 		controller.SetPreferredKeepDisplayOn(snapshot.KeepDisplay);
-		this.RestoreScheduledIfPresent(snapshot);
+		RestoreScheduledIfPresent(snapshot);
 		return LanguageRestartStartupOutcome.DeadlineExpiredPassive;
 	}
 
