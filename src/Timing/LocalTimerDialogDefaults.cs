@@ -10,7 +10,7 @@ public static class LocalTimerDialogDefaults
         var localNow = TimeZoneInfo.ConvertTime(nowUtc, timeZone);
         // Seconds are dropped before adding one minute: 23:59:40 becomes 00:00 of the next day,
         // and the date rolls with it.
-        var localNoon = new DateTime(localNow.Year, localNow.Month, localNow.Day, localNow.Hour, localNow.Minute, 0, DateTimeKind.Unspecified).AddMinutes(1);
-        return (DateOnly.FromDateTime(localNoon), localNoon.Hour, localNoon.Minute);
+        var nextMinute = new DateTime(localNow.Year, localNow.Month, localNow.Day, localNow.Hour, localNow.Minute, 0, DateTimeKind.Unspecified).AddMinutes(1);
+        return (DateOnly.FromDateTime(nextMinute), nextMinute.Hour, nextMinute.Minute);
     }
 }

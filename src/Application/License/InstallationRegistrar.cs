@@ -45,8 +45,8 @@ public sealed class InstallationRegistrar
             return new InstallationState(installationId, state.SupportId, state.DeviceToken, true);
         }
 
-        var fp = _fingerprintProvider.TryGetFingerprint();
-        if (!fp.IsAvailable)
+        var fingerprint = _fingerprintProvider.TryGetFingerprint();
+        if (!fingerprint.IsAvailable)
         {
             _logger.LogInformation("fingerprint_read version=2 source=None outcome=Unavailable");
             // Without a fingerprint no registration is attempted, but a token is still provided; a
@@ -59,9 +59,9 @@ public sealed class InstallationRegistrar
         // already know.
         var deviceToken = state.DeviceToken ?? _tokenGenerator.GenerateToken();
 
-        _logger.LogInformation($"fingerprint_read version=2 source={fp.Source} outcome=Ok");
+        _logger.LogInformation($"fingerprint_read version=2 source={fingerprint.Source} outcome=Ok");
         _logger.LogInformation($"Registering installation: {installationId}");
-        var request = new RegisterInstallationRequest(installationId, fp.Version, fp.Hash, deviceToken, Environment.MachineName);
+        var request = new RegisterInstallationRequest(installationId, fingerprint.Version, fingerprint.Hash, deviceToken, Environment.MachineName);
 
         try
         {

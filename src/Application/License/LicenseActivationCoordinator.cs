@@ -139,9 +139,9 @@ public sealed class LicenseActivationCoordinator
         _logger.LogInformation("license_activation_canonical_refresh_started: Method=" + method);
         // Exceptions here are caught by the caller's handler, so an activation accepted by the
         // server can still be reported as Error.
-        var rt = await _licenseSupervisor.RefreshAfterMutationAsync(cancellationToken);
+        var refreshedState = await _licenseSupervisor.RefreshAfterMutationAsync(cancellationToken);
         _logger.LogInformation("license_activation_canonical_refresh_completed: Method=" + method);
-        return result with { State = rt };
+        return result with { State = refreshedState };
     }
 
     public async Task<EmailActivationStartResult> StartTransferOwnerEmailAsync(
@@ -222,8 +222,8 @@ public sealed class LicenseActivationCoordinator
             // error, since there is nothing to transfer to.
             if (response.Success)
             {
-                var n = response.Devices?.Count ?? 0;
-                if (n > 0)
+                var deviceCount = response.Devices?.Count ?? 0;
+                if (deviceCount > 0)
                 {
                     _logger.LogInformation("license_transfer_devices_load_completed");
                     return new TransferDevicesLoadResult(

@@ -3,7 +3,7 @@ using AlwaysAwake.App.Domain.License;
 namespace AlwaysAwake.App.Application.License;
 
 /// <summary>
-///     Resolución inmutable del estado de UI. El valor de pending status no se emparenta con trial.
+///     Immutable resolution of the licence status view. The pending status is not tied to the trial.
 /// </summary>
 public sealed record LicenseStatusDisplayResolution(
     LicenseStatusDisplayKind Kind,
@@ -11,12 +11,12 @@ public sealed record LicenseStatusDisplayResolution(
     string? ResourceKey = null);
 
 /// <summary>
-///     Separador conservador para no inyectar mensajes falsos cuando hay un trial vivo y un pending purchase.
+///     Chooses one status view, so no false message appears when a live trial and a pending purchase meet.
 /// </summary>
 public static class LicenseStatusDisplayResolver
 {
     /// <summary>
-    ///     Lee estado runtime/negocio sin cambiar backend, secure store ni seguridad siempre activa.
+    ///     Only reads the runtime state; it changes nothing on the server or in the secure store.
     /// </summary>
     public static LicenseStatusDisplayResolution Resolve(LicenseRuntimeState state)
     {
@@ -81,10 +81,10 @@ public static class LicenseStatusDisplayResolver
         // A trial is shown only when both the expiry and a last check are known and the state is
         // TrialActive or TrialExpired; a missing timestamp falls through to the transfer
         // check.
-        var trialVigente = state.TrialExpiresAtUtc.HasValue && state.LastCheckedAtUtc.HasValue &&
+        var showTrial = state.TrialExpiresAtUtc.HasValue && state.LastCheckedAtUtc.HasValue &&
                            state.State is LicenseState.TrialActive
                                or LicenseState.TrialExpired;
-        if (trialVigente)
+        if (showTrial)
             return new LicenseStatusDisplayResolution(
                 LicenseStatusDisplayKind.TrialDetailed,
                 null);
@@ -103,7 +103,7 @@ public static class LicenseStatusDisplayResolver
 }
 
 /// <summary>
-///     Texto corto reutilizable para la ventana en caliente.
+///     Short reusable status text for an open window.
 /// </summary>
 public sealed record LicenseStatusText(
     string Title,
