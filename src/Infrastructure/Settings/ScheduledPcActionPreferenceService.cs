@@ -7,7 +7,7 @@ public sealed class ScheduledPcActionPreferenceService
 {
     internal const string ValueName = "AutoEnableAntiSleepWhenScheduling";
 
-    private const string SettingsSubKey = @"Software\PRIVENO\AlwaysAwake\Settings";
+    private const string SettingsSubKey = WindowsRestoreSettingsStore.SettingsSubkey;
 
     private readonly WindowsRestoreSettingsStore _store;
     private readonly RegistryValueReader _readValue;

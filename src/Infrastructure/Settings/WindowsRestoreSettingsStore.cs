@@ -384,7 +384,7 @@ public sealed class WindowsRestoreSettingsStore
         DateTimeOffset? deadlineUtc = null;
         if (dto.DeadlineUtc is not null)
         {
-            if (!LanguageRestartSnapshotV1Serializer.TryParseCanonicalUtc(dto.DeadlineUtc, out var dl))
+            if (!LanguageRestartSnapshotV1Serializer.TryParseCanonicalUtc(dto.DeadlineUtc, out var parsedDeadline))
             {
                 return new LanguageRestartSnapshotReadResult(
                     LanguageRestartSnapshotReadOutcome.Malformed,
@@ -395,7 +395,7 @@ public sealed class WindowsRestoreSettingsStore
 
             // Stored offsets are normalised to UTC so later comparisons do not depend on the
             // offset written.
-            deadlineUtc = dl.ToUniversalTime();
+            deadlineUtc = parsedDeadline.ToUniversalTime();
         }
 
         // Numbers outside the enums are Invalid rather than Malformed: the JSON parsed but the
