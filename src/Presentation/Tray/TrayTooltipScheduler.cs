@@ -63,8 +63,8 @@ public sealed class TrayTooltipScheduler : IDisposable
                 return;
             }
 
-            var delayNullable = TrayTooltipSchedule.ComputeNextDelay(remaining, isMenuOpen);
-            if (delayNullable == null)
+            var delay = TrayTooltipSchedule.ComputeNextDelay(remaining, isMenuOpen);
+            if (delay == null)
             {
                 return;
             }
@@ -77,7 +77,7 @@ public sealed class TrayTooltipScheduler : IDisposable
                 _timer = _timeProvider.CreateTimer(
                     _ => OnTick(generation),
                     null,
-                    delayNullable.Value,
+                    delay.Value,
                     System.Threading.Timeout.InfiniteTimeSpan);
                 ScheduleCount++;
             }
